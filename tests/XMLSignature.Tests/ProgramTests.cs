@@ -41,6 +41,10 @@ namespace XMLSignature.Tests
 			return dir;
 		}
 
+		// The five arguments of a signing run, with one of them changed where a case needs it.
+		static string[] Args(string op = "-sign", string llave = "archivo.key", string clave = "secreto") =>
+			new[] { op, "xmlSinFirmar.xml", "xmlFirmado.xml", llave, clave };
+
 		static string Resultado(string dir) => File.ReadAllLines(Path.Combine(dir, "Ca_Resultado.txt"))[0];
 
 		static bool FirmaValida(XmlDocument doda)
@@ -55,8 +59,7 @@ namespace XMLSignature.Tests
 		[Fact]
 		public void FirmaElPrimerDoda()
 		{
-			string dir = Ejecutar("<r><doda><a>1</a></doda><doda><a>2</a></doda></r>",
-				"-sign", "xmlSinFirmar.xml", "xmlFirmado.xml", "archivo.key", "secreto");
+			string dir = Ejecutar("<r><doda><a>1</a></doda><doda><a>2</a></doda></r>", Args());
 
 			Assert.Equal("Documento XML firmado con éxito!", Resultado(dir));
 			var firmado = new XmlDocument();
@@ -77,8 +80,6 @@ namespace XMLSignature.Tests
 		public void InformaCadaError()
 		{
 			const string uso = "Favor de ingresar los parametros correctos.";
-			string[] Args(string op = "-sign", string llave = "archivo.key", string clave = "secreto") =>
-				new[] { op, "xmlSinFirmar.xml", "xmlFirmado.xml", llave, clave };
 			var casos = new (string? xml, string[] args, string esperado)[]
 			{
 				(null, new string[0], uso),
