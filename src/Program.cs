@@ -125,7 +125,7 @@ namespace XMLSignature
 						Console.WriteLine(signedXml.GetXml().OuterXml);
 
 						//Signature export to XML
-						XmlNode nodeDestino = doc.ImportNode(signedXml.GetXml().FirstChild.ParentNode, true);
+						XmlNode nodeDestino = doc.ImportNode(signedXml.GetXml(), true);
 
 						// Appending under the first doda of the original document matches the
 						// element that was signed; the signed element is the first doda found, so
