@@ -201,10 +201,10 @@ namespace XMLSignature
 
 			xPathElem.InnerText = XPathString;
 
-			XmlDsigXPathTransform xReverseTransform = new XmlDsigXPathTransform();
-			xReverseTransform.LoadInnerXml(xPathElem.SelectNodes("."));
+			XmlDsigXPathTransform xPathTransform = new XmlDsigXPathTransform();
+			xPathTransform.LoadInnerXml(xPathElem.SelectNodes("."));
 
-			return xReverseTransform;
+			return xPathTransform;
 		}
 	}
 }
