@@ -94,9 +94,9 @@ namespace XMLSignature
                     
 						// DecryptKey needs the key file in encrypted PKCS#8 form; a wrong password
 						// surfaces as InvalidCipherTextException, caught below.
-						var llavePrivada = (Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)Org.BouncyCastle.Security.PrivateKeyFactory.DecryptKey(contrasenaLlave.ToCharArray(), ArchivoKey);
+						var llavePrivada = (Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)BC.PrivateKeyFactory.DecryptKey(contrasenaLlave.ToCharArray(), ArchivoKey);
 
-						RSA key = Org.BouncyCastle.Security.DotNetUtilities.ToRSA(llavePrivada);
+						RSA key = BC.DotNetUtilities.ToRSA(llavePrivada);
 
 						//Signing Key
 						signedXml.KeyInfo = new KeyInfo();
